@@ -28,11 +28,13 @@ public class Character : MonoBehaviour
 
     protected virtual void FixedUpdate() { UpdateMotion(Time.fixedDeltaTime); }
 
-    /// <summary>Tracks ground contact (ground within 0.05 m below) and the peak height of the fall.</summary>
+    /// <summary>Tracks ground contact (ground within 0.05 m below) and the peak height of the fall;
+    /// on the ground, with no move input in the stand-in, the character stops.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     void UpdateMotion(float dt)
     {
         m_groundContact = m_body && m_body.SweepTest(Vector3.down, out _, .05f, QueryTriggerInteraction.Ignore);
+        if (m_groundContact) m_body.linearVelocity = new Vector3(0f, m_body.linearVelocity.y, 0f);
         float y = transform.position.y;
         m_maxAirAltitude = m_groundContact ? y : Mathf.Max(m_maxAirAltitude, y);
     }

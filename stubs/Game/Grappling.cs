@@ -36,9 +36,6 @@ public class Projectile : MonoBehaviour
             transform.position += step.normalized * hit.distance;
             m_didHit = true;
             OnHit(hit.collider, hit.point, false, hit.normal);
-            // The engine destroys objects at the end of the frame, so the projectile outlives its
-            // own OnHit.
-            if (this) ZNetScene.instance.Destroy(gameObject);
             return;
         }
         transform.position += step;
@@ -50,6 +47,7 @@ public class Projectile : MonoBehaviour
     void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
     {
         SpawnOnHit(collider.gameObject, collider);
+        ZNetScene.instance.Destroy(gameObject);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

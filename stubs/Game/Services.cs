@@ -64,13 +64,22 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => true;
 }
 
+/// <summary>The game's objects go through the engine's own destroy, which takes effect at the end
+/// of the frame: until then an object is only inactive, and still compares as alive.</summary>
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
+    readonly System.Collections.Generic.List<GameObject> m_destroyed = new System.Collections.Generic.List<GameObject>();
 
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
-    public void Destroy(GameObject go) { Object.Destroy(go); }
+    public void Destroy(GameObject go) { go.SetActive(false); m_destroyed.Add(go); }
+
+    void LateUpdate()
+    {
+        foreach (var go in m_destroyed) Object.Destroy(go);
+        m_destroyed.Clear();
+    }
 }
 
 public static class Utils

@@ -37,7 +37,7 @@ namespace UnityEngine
         /// <summary>Destroys every object and sets the clock back to 0.</summary>
         public static void Reset()
         {
-            foreach (var go in GameObject.all.ToArray()) if (go.transform.parent == null) Object.Destroy(go);
+            foreach (var go in GameObject.all.ToArray().Reverse()) if (go.transform.parent == null) Object.Destroy(go);
             GameObject.all.Clear();
             invokes.Clear();
             Time.time = 0f;
