@@ -5,8 +5,6 @@ using Xunit;
 
 public class AimTests : Harness
 {
-    void Look(float yaw, float pitch) => W.Player.m_lookDir = Quaternion.AngleAxis(yaw, Vector3.up) * Quaternion.AngleAxis(-pitch, Vector3.right) * Vector3.forward;
-
     void Aim(float x, float z, float yaw, float pitch)
     {
         W.Player.TeleportTo(new Vector3(x, 0f, z), Quaternion.identity, false);

@@ -41,6 +41,8 @@ public class Harness : IDisposable
     internal Settings Options => Plugin.Options;
     protected Rigidbody Body => W.Player.GetComponent<Rigidbody>();
     protected string Hud => string.Join(" | ", GUI.Drawn.Select(d => d.text));
+    protected static int Count<T>() => GameObject.all.Count(g => g.InScene && g.GetComponent<T>() != null);
+    protected void Look(float yaw, float pitch) => W.Player.m_lookDir = Quaternion.AngleAxis(yaw, Vector3.up) * Quaternion.AngleAxis(-pitch, Vector3.right) * Vector3.forward;
 
     /// <summary>Plays frames of 0.02 s with these buttons (or keys) held.</summary>
     protected void Run(float seconds, params string[] held)
