@@ -9,8 +9,6 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
     public struct Vector3
@@ -41,8 +39,6 @@ namespace UnityEngine
             float n = Dot(normal, normal);
             return n < 1e-12f ? v : v - normal * (Dot(v, normal) / n);
         }
-        public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
-        public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
@@ -104,7 +100,6 @@ namespace UnityEngine
             float t = (float)Math.Sqrt(1f + m22 - m00 - m11) * 2f;
             return new Quaternion((m02 + m20) / t, (m12 + m21) / t, .25f * t, (m10 - m01) / t);
         }
-        public static Quaternion Euler(float pitch, float yaw, float roll) => AngleAxis(yaw, Vector3.up) * AngleAxis(pitch, Vector3.right) * AngleAxis(roll, Vector3.forward);
     }
 
     public struct Rect

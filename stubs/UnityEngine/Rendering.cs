@@ -25,8 +25,8 @@ namespace UnityEngine
         }
     }
 
-    public enum HumanBodyBones { LeftUpperArm, RightUpperArm, LeftHand, RightHand }
-    public enum AvatarIKGoal { LeftFoot, RightFoot, LeftHand, RightHand }
+    public enum HumanBodyBones { RightUpperArm, LeftHand, RightHand }
+    public enum AvatarIKGoal { LeftHand, RightHand }
 
     public sealed class Animator : Behaviour
     {
@@ -59,7 +59,7 @@ namespace UnityEngine
         public Vector3 GetPosition(int index) => positions[index];
     }
 
-    public enum TextAnchor { UpperLeft, MiddleCenter }
+    public enum TextAnchor { MiddleCenter }
 
     public sealed class GUIStyleState { public Color textColor = Color.white; }
 
@@ -87,7 +87,7 @@ namespace UnityEngine
         public static void Label(Rect position, string text, GUIStyle style) => Drawn.Add((text, style.normal.textColor));
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
     public sealed class Canvas : Behaviour
     {
