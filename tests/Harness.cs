@@ -57,5 +57,6 @@ public class Harness : IDisposable
     {
         Engine.Reset();
         Console.SetOut(console);
+        if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
     }
 }
