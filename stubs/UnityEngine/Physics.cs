@@ -7,7 +7,7 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { VelocityChange, Acceleration }
+    public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
 
     public class Collider : Component
     {
@@ -40,7 +40,9 @@ namespace UnityEngine
 
         public void AddForce(Vector3 force, ForceMode mode)
         {
-            linearVelocity += mode == ForceMode.Acceleration ? force * Time.fixedDeltaTime : force;
+            // The stand-in's bodies have a mass of 1.
+            bool perStep = mode == ForceMode.Force || mode == ForceMode.Acceleration;
+            linearVelocity += perStep ? force * Time.fixedDeltaTime : force;
         }
 
         BoxCollider Own => gameObject.GetComponent<BoxCollider>();
