@@ -35,7 +35,7 @@ public sealed class World
         // Face at z 15, x -10..10, top at y 10.
         w.Cliff = Box("Cliff", new Vector3(0f, 5f, 20f), new Vector3(20f, 10f, 10f));
         w.Beam = Box("Beam", new Vector3(0f, 8.5f, 5f), new Vector3(6f, 1f, 2f));
-        w.Pillar = Box("Pillar", new Vector3(4f, 2.5f, 11.5f), new Vector3(1f, 5f, 1f));
+        w.Pillar = Box("Pillar", new Vector3(1.64f, 1.5f, 4.51f), new Vector3(1f, 3f, 1f));
         w.Blocker = Box("Blocker", new Vector3(-6f, 1f, 8f), new Vector3(2f, 2f, 2f));
         w.Blocker.AddComponent<GrapplingBlocker>();
         w.Npc = Box("Npc", new Vector3(6f, .9f, 8f), new Vector3(.8f, 1.8f, .8f));
