@@ -40,11 +40,11 @@ namespace UnityEngine
             return copy;
         }
 
-        internal static IEnumerable<FieldInfo> Fields(Type type)
+        static IEnumerable<FieldInfo> Fields(Type type)
         {
             for (; type != null && type != typeof(Object); type = type.BaseType)
                 foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (typeof(Object).IsAssignableFrom(f.FieldType) && f.Name != "<gameObject>k__BackingField" && f.Name != "parentTransform") yield return f;
+                    if (typeof(Object).IsAssignableFrom(f.FieldType)) yield return f;
         }
 
         /// <summary>Destroys at once: children first, OnDestroy on each behaviour.</summary>
