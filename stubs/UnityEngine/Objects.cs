@@ -105,7 +105,6 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>();
 
         internal GameObject CloneInto(Transform parent, Dictionary<Object, Object> map)
