@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace CysaNo;
 
-static class GrappleAim
+static class ScreenGrappleAim
 {
 	// The ray through the crosshair UI element's center. Without a camera the player's
 	// eye ray is used; without a visible crosshair the viewport center.

@@ -68,6 +68,8 @@ public class AimTests : Harness
         Assert.Equal(new Vector3(.75f, .25f, 0f), GrappleAim.ReticleViewport(camera));
         var through = GrappleAim.ReticleRay(W.Player);
         Assert.Equal(camera.ViewportPointToRay(new Vector3(.75f, .25f, 0f)).direction, through.direction);
+        // The older, screen-point version of the ray agrees.
+        Assert.Equal(through.direction, ScreenGrappleAim.ReticleRay(W.Player).direction);
         W.Crosshair.gameObject.SetActive(false);
         Assert.Equal(new Vector3(.5f, .5f, 0f), GrappleAim.ReticleViewport(camera));
         Object.Destroy(camera.gameObject);

@@ -18,6 +18,9 @@ namespace UnityEngine
             return new Ray(transform.position, transform.rotation * local);
         }
 
+        public Ray ScreenPointToRay(Vector3 position) =>
+            ViewportPointToRay(new Vector3((position.x / Screen.width - rect.x) / rect.width, (position.y / Screen.height - rect.y) / rect.height, 0f));
+
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             var local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
