@@ -10,9 +10,9 @@ namespace CysaNo
     /// leftover 0.01 at speed 0.6 adds 0.006, for 0.018.
     /// </summary>
     public static double Drop(double gravity, double step, double time) {
-      int num1 = (int) Math.Floor(time / step);
-      double num2 = time - (double) num1 * step;
-      return gravity * (step * (double) step * (double) num1 * (double) (num1 + 1) / 2.0 + step * (double) (num1 + 1) * num2);
+      int steps = (int) Math.Floor(time / step);
+      double leftover = time - steps * step;
+      return gravity * (step * step * steps * (steps + 1) / 2.0 + step * (steps + 1) * leftover);
     }
 
     public static bool Solve(
@@ -29,40 +29,40 @@ namespace CysaNo
       // Speed squared needed to arrive at time t minus speed squared available. It is at or below
       // zero once the launch speed suffices.
       double Required(double time) {
-        double height = (double) y + Ballistics.Drop(gravity, step, time);
-        return ((double) (x * x + z * z) + height * height) / (time * time) - (double) (speed * speed);
+        double height = y + Drop(gravity, step, time);
+        return (x * x + z * z + height * height) / (time * time) - speed * speed;
       }
       vx = vy = vz = 0.0f;
-      if ((double) speed <= 0.0 || (double) step <= 0.0 || (double) lifetime <= 0.0 || (double) x * (double) x + (double) y * (double) y + (double) z * (double) z < 9.9999997473787516E-05)
+      if (speed <= 0f || step <= 0f || lifetime <= 0f || (double) x * x + (double) y * y + (double) z * z < 1e-4f)
         return false;
-      double num1 = 9.9999999747524271E-06;
-      double num2 = num1;
-      bool flag = false;
+      double unreachable = 9.9999999747524271E-06;
+      double reachable = unreachable;
+      bool found = false;
       // Find the earliest of 256 even samples of the lifetime that is reachable, then bisect back
       // toward the last unreachable sample.
-      for (int num3 = 1; num3 <= 256; ++num3) {
-        num2 = (double) lifetime * (double) num3 / 256.0;
-        if (Required(num2) <= 0.0) {
-          flag = true;
+      for (int sample = 1; sample <= 256; ++sample) {
+        reachable = (double) lifetime * sample / 256.0;
+        if (Required(reachable) <= 0.0) {
+          found = true;
           break;
         }
-        num1 = num2;
+        unreachable = reachable;
       }
-      if (!flag)
+      if (!found)
         return false;
       for (int index = 0; index < 32; ++index) {
-        double num3 = (num1 + num2) / 2.0;
-        if (Required(num3) > 0.0)
-          num1 = num3;
+        double middle = (unreachable + reachable) / 2.0;
+        if (Required(middle) > 0.0)
+          unreachable = middle;
         else
-          num2 = num3;
+          reachable = middle;
       }
-      double num4 = (num1 + num2) / 2.0;
-      vx = (float) ((double) x / num4);
-      vz = (float) ((double) z / num4);
+      double flightTime = (unreachable + reachable) / 2.0;
+      vx = (float) (x / flightTime);
+      vz = (float) (z / flightTime);
       // Vertical speed covers the height plus the discrete drop, so the arc meets the target at
       // that time.
-      vy = (float) (((double) y + Ballistics.Drop(gravity, step, num4)) / num4);
+      vy = (float) ((y + Drop(gravity, step, flightTime)) / flightTime);
       return true;
     }
   }
