@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -11,14 +9,14 @@ namespace CysaNo
     internal static Ray ReticleRay(Player player) {
       Camera mainCamera = Utils.GetMainCamera();
       // Without a main camera, aim from the character's eye along its look direction.
-      return mainCamera != null ? mainCamera.ViewportPointToRay(GrappleAim.ReticleViewport(mainCamera)) : new Ray(((Character) player).GetEyePoint(), ((Character) player).GetLookDir());
+      return mainCamera != null ? mainCamera.ViewportPointToRay(ReticleViewport(mainCamera)) : new Ray(player.GetEyePoint(), player.GetLookDir());
     }
 
     internal static Vector3 ReticleViewport(Camera camera) {
-      Image image = Hud.instance != null ? Hud.instance.m_crosshair : (Image) null;
-      if (image != null && ((UnityEngine.Component) image).gameObject.activeInHierarchy) {
-        Canvas canvas = ((Graphic) image).canvas != null ? ((Graphic) image).canvas.rootCanvas : (Canvas) null;
-        Vector3 point = ((Transform) ((Graphic) image).rectTransform).TransformPoint(((UnityEngine.RectTransform) ((Graphic) image).rectTransform).rect.center);
+      Image crosshair = Hud.instance != null ? Hud.instance.m_crosshair : null;
+      if (crosshair != null && crosshair.gameObject.activeInHierarchy) {
+        Canvas canvas = crosshair.canvas != null ? crosshair.canvas.rootCanvas : null;
+        Vector3 point = crosshair.rectTransform.TransformPoint(crosshair.rectTransform.rect.center);
         float width;
         float height;
         Vector2 screenPoint;
@@ -27,21 +25,19 @@ namespace CysaNo
         if (canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay) {
           Camera cam = canvas.worldCamera != null ? canvas.worldCamera : camera;
           Vector3 viewport = cam.WorldToViewportPoint(point);
-          if ((double) viewport.z <= 0.0)
+          if (viewport.z <= 0f)
             return new Vector3(0.5f, 0.5f, 0.0f);
           Rect rect = cam.rect;
           screenPoint = new Vector2(rect.x + viewport.x * rect.width, rect.y + viewport.y * rect.height);
           width = height = 1f;
         } else {
           // On an overlay canvas the point is in pixels, so it is normalized by the screen size.
-          screenPoint = RectTransformUtility.WorldToScreenPoint((Camera) null, point);
-          width = (float) Screen.width;
-          height = (float) Screen.height;
+          screenPoint = RectTransformUtility.WorldToScreenPoint(null, point);
+          width = Screen.width;
+          height = Screen.height;
         }
-        float x;
-        float y;
-        Rect rect1 = camera.rect;
-        if (ReticleProjection.TryViewport(screenPoint.x, screenPoint.y, width, height, rect1.x, rect1.y, rect1.width, rect1.height, out x, out y))
+        Rect cameraRect = camera.rect;
+        if (ReticleProjection.TryViewport(screenPoint.x, screenPoint.y, width, height, cameraRect.x, cameraRect.y, cameraRect.width, cameraRect.height, out float x, out float y))
           return new Vector3(x, y, 0.0f);
       }
       // A hidden crosshair or a failed conversion aims at viewport center.
@@ -59,70 +55,67 @@ namespace CysaNo
       int mask,
       out Vector3 velocity,
       out float distance) {
-      Ray reticleRay = GrappleAim.ReticleRay(player);
+      Ray reticleRay = ReticleRay(player);
       // Lengthen the ray by the camera-to-origin gap so hits can lie about range from the launch
       // origin.
-      float num1 = range + Vector3.Distance(reticleRay.origin, origin);
-      RaycastHit? nullable1 = new RaycastHit?();
+      float rayLength = range + Vector3.Distance(reticleRay.origin, origin);
+      RaycastHit? aimedHit = null;
       // RaycastAll returns hits unordered. Take the nearest hit that is not on the player's own
       // colliders.
-      foreach (RaycastHit raycastHit in ((IEnumerable<RaycastHit>) Physics.RaycastAll(reticleRay, num1, mask, QueryTriggerInteraction.Ignore)).OrderBy<RaycastHit, float>((Func<RaycastHit, float>) (h => h.distance))) {
-        if (raycastHit.collider.GetComponentInParent<Player>() != player) {
-          nullable1 = new RaycastHit?(raycastHit);
+      foreach (RaycastHit hit in Physics.RaycastAll(reticleRay, rayLength, mask, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance)) {
+        if (hit.collider.GetComponentInParent<Player>() != player) {
+          aimedHit = hit;
           break;
         }
       }
-      Vector3 vector3_1 = nullable1.HasValue ? nullable1.Value.point : reticleRay.GetPoint(num1);
-      Vector3 vector3_2 = vector3_1 - origin;
+      Vector3 target = aimedHit.HasValue ? aimedHit.Value.point : reticleRay.GetPoint(rayLength);
+      Vector3 toTarget = target - origin;
       // A straight-line velocity is set before any early return, so the out value always holds a
       // direction.
-      velocity = vector3_2.normalized * speed;
-      distance = Vector3.Distance(((UnityEngine.Component) player).transform.position, vector3_1);
-      if (!nullable1.HasValue) {
-        // With no hit, aim at the point on the ray 0.75 × range from origin. num2 is where origin
+      velocity = toTarget.normalized * speed;
+      distance = Vector3.Distance(player.transform.position, target);
+      if (!aimedHit.HasValue) {
+        // No hit: aim at the point on the ray 0.75 × range from origin. alongRay is where origin
         // projects onto the ray. E.g. range 40 with origin on the ray gives a point 30 ahead. If
         // origin lies farther off the ray than that, the projection point itself is used.
-        float num2 = Vector3.Dot(origin - reticleRay.origin, reticleRay.direction);
-        double num3 = (double) (reticleRay.GetPoint(num2) - origin).sqrMagnitude;
-        float num4 = range * 0.75f;
-        vector3_1 = reticleRay.GetPoint(num2 + Mathf.Sqrt(Mathf.Max(0.0f, (float) ((double) num4 * (double) num4 - num3))));
-        vector3_2 = vector3_1 - origin;
+        float alongRay = Vector3.Dot(origin - reticleRay.origin, reticleRay.direction);
+        double offRaySqr = (reticleRay.GetPoint(alongRay) - origin).sqrMagnitude;
+        float reach = range * 0.75f;
+        target = reticleRay.GetPoint(alongRay + Mathf.Sqrt(Mathf.Max(0f, (float) ((double) reach * reach - offRaySqr))));
+        toTarget = target - origin;
       }
       // Solve ignores drag, so a dragged projectile is refused. The rope limit only applies to a
       // real hit.
-      if ((double) projectile.m_drag != 0.0 || (double) vector3_2.magnitude > (double) range + 1.0 / 1000.0 || (double) distance > (double) ropeRange && nullable1.HasValue)
+      if (projectile.m_drag != 0f || toTarget.magnitude > range + 0.001 || distance > ropeRange && aimedHit.HasValue)
         return false;
-      float vx;
-      float vy;
-      float vz;
-      if (!Ballistics.Solve(vector3_2.x, vector3_2.y, vector3_2.z, speed, projectile.m_gravity, Time.fixedDeltaTime, lifetime, out vx, out vy, out vz))
+      if (!Ballistics.Solve(toTarget.x, toTarget.y, toTarget.z, speed, projectile.m_gravity, Time.fixedDeltaTime, lifetime, out float vx, out float vy, out float vz))
         return false;
       velocity = new Vector3(vx, vy, vz);
       // With no surface, the solved velocity is kept, but there is nothing to attach to.
-      if (!nullable1.HasValue)
+      if (!aimedHit.HasValue)
         return false;
       Vector3 position = origin;
-      Vector3 vector3_3 = velocity;
+      Vector3 hookVelocity = velocity;
       float fixedDeltaTime = Time.fixedDeltaTime;
       // This uses the same update order as Drop: velocity first, then position, so the replay
       // follows the solved arc.
-      for (float num5 = 0.0f; (double) num5 < (double) lifetime; num5 += fixedDeltaTime) {
-        vector3_3 += Vector3.down * (projectile.m_gravity * fixedDeltaTime);
-        Vector3 vector3_4 = position + vector3_3 * fixedDeltaTime;
-        Vector3 vector3_5 = vector3_4 - position;
+      for (float elapsed = 0f; elapsed < lifetime; elapsed += fixedDeltaTime) {
+        hookVelocity += Vector3.down * (projectile.m_gravity * fixedDeltaTime);
+        Vector3 next = position + hookVelocity * fixedDeltaTime;
+        Vector3 sweep = next - position;
         // Cast from half a step back so a surface just behind the last position is not skipped.
         // The raycast's 1.5 length reaches the new position.
-        Vector3 vector3_6 = position - vector3_5 * 0.5f;
-        foreach (RaycastHit raycastHit in ((IEnumerable<RaycastHit>) ((double) projectile.m_rayRadius > 0.0 ? Physics.SphereCastAll(vector3_6, projectile.m_rayRadius, vector3_5.normalized, vector3_5.magnitude, mask, QueryTriggerInteraction.Ignore) : Physics.RaycastAll(vector3_6, vector3_5.normalized, vector3_5.magnitude * 1.5f, mask, QueryTriggerInteraction.Ignore))).OrderBy<RaycastHit, float>((Func<RaycastHit, float>) (h => h.distance))) {
+        Vector3 castOrigin = position - sweep * 0.5f;
+        foreach (RaycastHit hit in (projectile.m_rayRadius > 0f ? Physics.SphereCastAll(castOrigin, projectile.m_rayRadius, sweep.normalized, sweep.magnitude, mask, QueryTriggerInteraction.Ignore) : Physics.RaycastAll(castOrigin, sweep.normalized, sweep.magnitude * 1.5f, mask, QueryTriggerInteraction.Ignore)).OrderBy(h => h.distance)) {
           // The first non-player hit decides the result. It must be the aimed collider within 0.3
           // units of the aim point, not a character or blocker, and attachable.
-          if (raycastHit.collider.GetComponentInParent<Player>() != player)
-            return raycastHit.collider == nullable1.Value.collider && (double) Vector3.Distance(raycastHit.point, vector3_1) < 0.30000001192092896 && !(raycastHit.collider.GetComponentInParent<Character>() != null) && !(raycastHit.collider.GetComponentInParent<GrapplingBlocker>() != null) && projectile.m_spawnOnHit.GetComponent<GrapplingPoint>().CanAttach(raycastHit.collider.gameObject);
+          if (hit.collider.GetComponentInParent<Player>() != player)
+            return hit.collider == aimedHit.Value.collider && Vector3.Distance(hit.point, target) < 0.3f && hit.collider.GetComponentInParent<Character>() == null && hit.collider.GetComponentInParent<GrapplingBlocker>() == null && projectile.m_spawnOnHit.GetComponent<GrapplingPoint>().CanAttach(hit.collider.gameObject);
         }
         // Stop once the hook is farther than range from origin.
-        if ((double) Vector3.Distance(origin, vector3_4) > (double) range)
+        if (Vector3.Distance(origin, next) > range)
           break;
-        position = vector3_4;
+        position = next;
       }
       return false;
     }
