@@ -510,7 +510,7 @@ namespace CysaNo
             if (layer != 0 || !animator || !animator.isHuman) return;
             bool local = Aiming && player && ValidPlayer() && animation.GetComponentInParent<Player>() == player;
             // IK weights are zeroed only on the animator this session last drove.
-            if (ikAnimator == animator && ((aimWeight <= 0f || !local)))
+            if (ikAnimator == animator && (aimWeight <= 0f || !local))
             {
                 animator.SetIKPositionWeight(AvatarIKGoal.LeftHand, 0f); animator.SetIKRotationWeight(AvatarIKGoal.LeftHand, 0f); animator.SetIKPositionWeight(AvatarIKGoal.RightHand, 0f); animator.SetIKRotationWeight(AvatarIKGoal.RightHand, 0f); ikAnimator = null;
             }

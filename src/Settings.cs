@@ -55,7 +55,7 @@ namespace CysaNo
             Climb = Number(c, "Rope", "ClimbSpeed", 20f, 1f, 40f, "Maximum ascent speed in m/s; native primary hook speed is 20. Acceleration and collisions remain active.");
             // The maximum equals the default, so any migration that raises the speed still lands
             // at most 6 m/s.
-            Descend = Number(c, "Rope", "DescentSpeed", 6f, 0.25f, 6f, "Rope payout speed in m/s for held E or a rappel step. Gravity produces the movement; release holds the current rope length.");
+            Descend = Number(c, "Rope", "DescentSpeed", RopeRules.DefaultDescentSpeed, 0.25f, RopeRules.DefaultDescentSpeed, "Rope payout speed in m/s for held E or a rappel step. Gravity produces the movement; release holds the current rope length.");
             var descentRevision = c.Bind("Rope", "DescentSpeedRevision", 0, "Internal revision for the faster default rope payout; custom speeds are preserved.");
             // The current revision is passed in so the migration can tell an untouched old default
             // from a custom value.
